@@ -1,0 +1,22 @@
+using System.IO;
+using ZetaLongPaths;
+
+namespace VelneLio.ClientLib
+{
+    public static class FileLengthHelper
+    {
+        /// <summary>
+        /// Throws FileNotFoundException without a path whenever File.Exists is false, which
+        /// includes null, invalid or inaccessible paths.
+        /// </summary>
+        public static long GetFileSize(string filepath)
+        {
+            if (File.Exists(filepath))
+            {
+                var fi = new System.IO.FileInfo(filepath);
+                return fi.Length;
+            }
+            throw new FileNotFoundException();
+        }
+    }
+}

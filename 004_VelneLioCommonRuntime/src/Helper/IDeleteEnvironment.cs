@@ -1,0 +1,9 @@
+using ZetaLongPaths;
+
+namespace VelneLio.CommonRuntime.Helper
+{
+    public interface IDeleteEnvironment
+    {
+        ZlpDirectoryInfo DeletedDataFolderPath { get; }
+    }
+}

@@ -1,0 +1,7 @@
+using System.Security;
+
+namespace VelneLio.CommonRuntime.Logging
+{
+    public delegate void LogCentralRequestMoreInformationEventHandler(
+        object sender, LogCentralRequestMoreInformationEventArgs e);
+}
