@@ -1,11 +1,9 @@
 using System;
 using System.Windows.Forms;
-using VelneLio.CommonRuntime.Resources;
 using VelneLio.CommonRuntime;
 using System.Net;
 using VelneLio.ClientLib;
 using VelneLio.CommonRuntime.Helper;
-using VelneLio.CommonRuntime.Param;
 
 namespace VelneLio.WindowsClient.Code
 {

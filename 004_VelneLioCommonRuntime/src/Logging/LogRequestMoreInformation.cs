@@ -3,5 +3,5 @@ using System.Security;
 namespace VelneLio.CommonRuntime.Logging
 {
     public delegate void LogCentralRequestMoreInformationEventHandler(
-        object sender, LogCentralRequestMoreInformationEventArgs e);
+        object sender, LoggingInformationNeedMoreInfoEventArgs e);
 }

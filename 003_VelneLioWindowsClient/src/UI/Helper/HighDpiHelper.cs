@@ -1,7 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using VelneLioCommonContracts;
-using Common.IoC;
 
 namespace VelneLio.WindowsClient.UI.Helper
 {
