@@ -43,7 +43,8 @@ namespace ZetaLongPaths
     {
         /// <summary>
         /// Opens the file and hands its handle to the caller, who owns and closes it. The stream
-        /// that opened it is kept from finalizing, so it never closes the handle.
+        /// that opened it is kept from finalizing, so it never closes the handle. The enums hold
+        /// only the values that callers pass: open an existing file for reading.
         /// </summary>
         public static SafeFileHandle CreateFileHandle(string filePath,
             Native.CreationDisposition creationDisposition,
