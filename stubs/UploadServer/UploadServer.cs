@@ -88,9 +88,9 @@ namespace UploadServerStandIn
             {
                 string path = request.Url.AbsolutePath.ToLowerInvariant();
                 if (request.HttpMethod == "POST" && path == "/api/v1/upload/initializetransfer")
-                    body = json(initialize(read<UploadTransferConfiguration>(request)));
+                    body = json(initialize(Read<UploadTransferConfiguration>(request)));
                 else if (request.HttpMethod == "POST" && path == "/api/v1/upload/transferbytes")
-                    body = json(transferBytes(read<UploadTransferBytesInformation>(request),
+                    body = json(transferBytes(Read<UploadTransferBytesInformation>(request),
                         request.Url.GetLeftPart(UriPartial.Authority)));
                 else if (request.HttpMethod == "GET" && path.StartsWith("/download/"))
                 {
@@ -114,7 +114,10 @@ namespace UploadServerStandIn
             context.Response.Close();
         }
 
-        private static T read<T>(HttpListenerRequest request) where T : class
+        /// <summary>
+        /// Reads a JSON or BSON request body; anything unreadable becomes a 400 with its reason.
+        /// </summary>
+        public static T Read<T>(HttpListenerRequest request) where T : class
         {
             try
             {

@@ -6,8 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Formatting;
-using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -231,7 +229,6 @@ namespace VelneLio.Tests
         [InlineData(true)]
         public void ClientSendsAgainFromThePacketTheServerWants(bool fast)
         {
-            var formatters = new MediaTypeFormatter[] { new JsonMediaTypeFormatter(), new BsonMediaTypeFormatter() };
             var received = new List<UploadTransferBytesInformation>();
             var listener = new HttpListener();
             string baseUri = "http://127.0.0.1:" + UploadServerFixture.FreePort() + "/";
@@ -243,14 +240,15 @@ namespace VelneLio.Tests
                 for (bool last = false; !last;)
                 {
                     var context = listener.GetContext();
-                    var body = new MemoryStream();
-                    context.Request.InputStream.CopyTo(body);
-                    var content = new ByteArrayContent(body.ToArray());
-                    content.Headers.ContentType = MediaTypeHeaderValue.Parse(context.Request.ContentType);
-                    object answer = new UploadTransferConfigurationResult { UniqueID = "upload-3" };
-                    if (context.Request.Url.AbsolutePath.EndsWith("/transferbytes"))
+                    object answer;
+                    if (!context.Request.Url.AbsolutePath.EndsWith("/transferbytes"))
                     {
-                        var packet = content.ReadAsAsync<UploadTransferBytesInformation>(formatters).Result;
+                        UploadServer.Read<UploadTransferConfiguration>(context.Request);
+                        answer = new UploadTransferConfigurationResult { UniqueID = "upload-3" };
+                    }
+                    else
+                    {
+                        var packet = UploadServer.Read<UploadTransferBytesInformation>(context.Request);
                         received.Add(packet);
                         bool again = packet.PacketNumber == 2 && received.Count(p => p.PacketNumber == 2) == 1;
                         last = packet.PacketNumber == 2 && !again;
