@@ -42,8 +42,9 @@ namespace ZetaLongPaths
     public static class ZlpIOHelper
     {
         /// <summary>
-        /// Opens the file and hands its handle to the caller, who owns and closes it. The stream
-        /// that opened it is kept from finalizing, so it never closes the handle. The enums hold
+        /// Opens the file and hands the caller a new handle that owns it, so that disposing that
+        /// handle closes the file (under Mono the stream's own handle does not own it). The stream
+        /// that opened it is kept from finalizing, so it never closes the file. The enums hold
         /// only the values that callers pass: open an existing file for reading.
         /// </summary>
         public static SafeFileHandle CreateFileHandle(string filePath,
@@ -55,7 +56,7 @@ namespace ZetaLongPaths
             var stream = new FileStream(filePath, FileMode.Open, System.IO.FileAccess.Read,
                 (System.IO.FileShare)fileShare);
             GC.SuppressFinalize(stream);
-            return stream.SafeFileHandle;
+            return new SafeFileHandle(stream.SafeFileHandle.DangerousGetHandle(), true);
         }
     }
 

@@ -144,6 +144,15 @@ namespace VelneLio.Tests
             Assert.Equal(Enumerable.Range(1, packets).Select(p => p * 100 / packets), progress);
             Assert.Contains($"About to transfer file '{Path.GetFileName(path)}' with size = " +
                             $"{StringHelper.FormatFileSize(length)}, total number of packets = {packets}.", log);
+            if (fast)
+            {
+                // The fast client disposes only its FileStream, which under Mono leaves a handle it
+                // was given open; that handle owns the file and closes it when it is finalized.
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+            File.WriteAllText(path, "changed");
+            File.Delete(path);
         }
 
         [Theory]
