@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using VelneLio.CommonRuntime.Properties;
@@ -14,6 +16,11 @@ namespace VelneLio.CommonRuntime.Helper
         {
             get
             {
+                // A "cryptKey" app setting (16 hex digits) replaces the built-in key.
+                var configured = ConfigurationManager.AppSettings["cryptKey"];
+                if (!String.IsNullOrEmpty(configured))
+                    return Convert(configured) ?? throw new Exception(Resources.InvalidKey);
+
                 return new byte[]
                 {
                     1,
@@ -59,7 +66,7 @@ namespace VelneLio.CommonRuntime.Helper
 
             rawPrepared = raw;
 
-            return raw.Length == 16;
+            return raw.Length == 16 && raw.All(Uri.IsHexDigit);
         }
 
         public static byte[] Convert(string raw)
@@ -156,11 +163,11 @@ namespace VelneLio.CommonRuntime.Helper
                     return sr.ReadToEnd();
                 }
             }
-            catch (CryptographicException)
+            catch (CryptographicException) when (returnSourceOnError)
             {
                 return source;
             }
-            catch (FormatException)
+            catch (FormatException) when (returnSourceOnError)
             {
                 return source;
             }
