@@ -169,10 +169,14 @@ namespace VelneLio.ClientLib
         private const int MaxRetriesPerChunckCount = 4;
         private const int MaxTotalRetriesCount = 40; // in total, including retries for single chunks
 
-        private int _totalRetryCount;
+        // Counts the retries of the transfer running on this thread; doTransferFile starts it at 0.
+        [ThreadStatic]
+        private static int _totalRetryCount;
 
         private VelneLioResult doTransferFile(VelneLioInformation information, AsyncOperation asyncOperation)
         {
+            _totalRetryCount = 0;
+
             // create a new proxy
             VelneLioWindowsClientCommunication.WindowsClientCommunicationService ws = new VelneLioWindowsClientCommunication.WindowsClientCommunicationService();
             // Without an explicit URI the proxy keeps the URL it was generated with.
@@ -227,7 +231,7 @@ namespace VelneLio.ClientLib
                 AdditionalRemarks = information.AdditionalRemarks,
                 EMailBody = information.EMailBody,
                 EMailSubject = information.EMailSubject,
-                Language = information.Culture.Name.Substring(0, 2),
+                Language = information.Culture.TwoLetterISOLanguageName,
                 EMailReceiverAddresses = information.EMailReceiverAddresses,
                 FileName = string.IsNullOrEmpty(information.SuggestedFileName) ? ZlpPathHelper.GetFileNameFromFilePath(information.ClientFilePath) : information.SuggestedFileName,
                 IsPasswordProtected = information.IsPasswordProtected,
@@ -407,8 +411,8 @@ namespace VelneLio.ClientLib
                     // retry
 
                     retryCount++;
-                    // This counter is an instance field and is not reset in the code shown. It
-                    // keeps adding up across all transfers made by the same client instance.
+                    // This counter is started at 0 by each transfer on its own thread, so it adds
+                    // up the retries of this transfer only.
                     _totalRetryCount++;
                     // A count of 4 allows up to five attempts for one chunk before the
                     // WebException reaches the caller.
@@ -418,8 +422,8 @@ namespace VelneLio.ClientLib
                         throw;
                     }
 
-                    // Once the total limit is passed, every later failed chunk rethrows right away
-                    // without retrying.
+                    // Once the total limit is passed, every later failed chunk of this transfer
+                    // rethrows right away without retrying.
                     if (_totalRetryCount > MaxTotalRetriesCount)
                     {
                         Trace.TraceWarning("More than the allowed number of total errors " + $"occurred ({MaxTotalRetriesCount}). Forwarding exception.");

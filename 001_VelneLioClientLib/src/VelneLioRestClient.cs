@@ -10,6 +10,7 @@ using System.Net.Http.Formatting;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Diagnostics;
 using ZetaLongPaths;
 using VelneLio.ApplicationResources;
@@ -42,8 +43,9 @@ namespace VelneLio.ClientLib
         // Pause when retrying after a TCP error.
         private static readonly TimeSpan RetryChunkErrorPauseTime = new TimeSpan(0, 0, 5);
 
-        // Count of retries.
-        private int _totalRetryCount;
+        // Count of retries of the transfer running on this thread; doTransferFile starts it at 0.
+        [ThreadStatic]
+        private static int _totalRetryCount;
 
         public VelneLioResult TransferFile(VelneLioInformation information)
         {
@@ -92,12 +94,12 @@ namespace VelneLio.ClientLib
         {
             // An unknown user state reads as null and is ignored. Removing the entry is the cancel
             // signal that taskCanceled polls.
-            var obj = _userStateToLifetime[userState];
-            if (obj is AsyncOperation)
+            // Multiple threads will access the task dictionary,
+            // so it must be locked to serialize access.
+            lock (_userStateToLifetime.SyncRoot)
             {
-                // Multiple threads will access the task dictionary,
-                // so it must be locked to serialize access.
-                lock (_userStateToLifetime.SyncRoot)
+                var obj = _userStateToLifetime[userState];
+                if (obj is AsyncOperation)
                 {
                     _userStateToLifetime.Remove(userState);
                 }
@@ -132,6 +134,8 @@ namespace VelneLio.ClientLib
                 // An empty or missing base URI is rejected before any network or file access.
                 throw new ArgumentOutOfRangeException("ServerRestBaseUri", information.ServerRestBaseUri, null);
             }
+
+            _totalRetryCount = 0;
 
             // One HttpClient per transfer; it is disposed when the transfer ends, whether it
             // succeeds or fails.
@@ -195,7 +199,7 @@ namespace VelneLio.ClientLib
                     AdditionalRemarks = information.AdditionalRemarks,
                     EMailBody = information.EMailBody,
                     EMailSubject = information.EMailSubject,
-                    Language = information.Culture.Name.Substring(0, 2),
+                    Language = information.Culture.TwoLetterISOLanguageName,
                     EMailReceiverAddresses = information.EMailReceiverAddresses,
                     FileName = string.IsNullOrEmpty(information.SuggestedFileName) ? ZlpPathHelper.GetFileNameFromFilePath(information.ClientFilePath) : information.SuggestedFileName,
                     IsPasswordProtected = information.IsPasswordProtected,
@@ -318,9 +322,11 @@ namespace VelneLio.ClientLib
                     }
                 }
 
-                // This assignment runs after the loop in every case, so it replaces the
-                // UserCanceled value set when the loop breaks.
-                result.Result = VelneLioResult.TransferResult.SuccessfullyUploaded;
+                // A cancel keeps the UserCanceled value set when the loop broke off.
+                if (result.Result != VelneLioResult.TransferResult.UserCanceled)
+                {
+                    result.Result = VelneLioResult.TransferResult.SuccessfullyUploaded;
+                }
                 return result;
             }
         }
@@ -348,8 +354,9 @@ namespace VelneLio.ClientLib
 
         UploadTransferBytesInformationResult safeTransferBytes(HttpClient ws, string token, byte[] bytesToTransfer, string userUniqueID, int currentPacketNumber, int totalNumberOfPackets)
         {
-            // Retries only on WebException; any other exception, including a non-success status
-            // raised by checkHandleResponse, leaves at once.
+            // Retries only on a network failure or timeout, which .Result wraps in an
+            // AggregateException; any other exception, including a non-success status raised by
+            // checkHandleResponse, leaves at once.
             for (int currentRetry = 0; ;)
             {
                 try
@@ -375,14 +382,13 @@ namespace VelneLio.ClientLib
                     }
                     return bytesResult;
                 }
-                catch (WebException ex)
+                catch (AggregateException ex) when (ex.InnerException is HttpRequestException || ex.InnerException is TaskCanceledException)
                 {
                     Trace.TraceWarning(string.Format("Caught WebException during transfer chunk with {0} bytes, packet number {1} of {2}.", bytesToTransfer.Length, currentPacketNumber, totalNumberOfPackets), ex);
 
                     currentRetry++;
-                    // This counter lives on the client instance and is never reset, so the total
-                    // limit covers every transfer made with this instance, not just the current
-                    // file.
+                    // This counter belongs to the current transfer, so the total limit covers this
+                    // file only, not earlier or concurrent transfers.
                     _totalRetryCount++;
                     // Example: with a per-chunk limit of 4, a chunk is tried up to 5 times before
                     // the exception is rethrown.

@@ -11,6 +11,7 @@ using System.Net.Http.Formatting;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using ZetaLongPaths;
 using VelneLio.ApplicationResources;
 using VelneLio.ClientLib.Properties;
@@ -92,9 +93,9 @@ namespace VelneLio.ClientLib
         {
             // Removing the entry is the whole cancel signal. The worker notices it only at the
             // next chunk, so a chunk already being sent finishes first.
-            if (_userStateToLifetime[userState] is AsyncOperation)
+            lock (_userStateToLifetime.SyncRoot)
             {
-                lock (_userStateToLifetime.SyncRoot)
+                if (_userStateToLifetime[userState] is AsyncOperation)
                 {
                     _userStateToLifetime.Remove(userState);
                 }
@@ -145,7 +146,9 @@ namespace VelneLio.ClientLib
         }
         private const int MaxRetriesPerChunckCount = 4;
         private const int MaxTotalRetriesCount = 40;
-        private int _totalRetryCount = 0;
+        // Counts the retries of the transfer running on this thread; doTransferFile starts it at 0.
+        [ThreadStatic]
+        private static int _totalRetryCount;
         /// <summary>
         /// The pause between retries of a failed chunk.
         /// </summary>
@@ -177,6 +180,7 @@ namespace VelneLio.ClientLib
             {
                 throw new ArgumentOutOfRangeException(nameof(information.ServerRestBaseUri), information.ServerRestBaseUri, null);
             }
+            _totalRetryCount = 0;
             using (HttpClient client = getClient(information))
             {
                 var bsonFormatter = new BsonMediaTypeFormatter();
@@ -218,7 +222,7 @@ namespace VelneLio.ClientLib
 
                     EMailBody = information.EMailBody,
                     EMailSubject = information.EMailSubject,
-                    Language = information.Culture.Name.Substring(0, 2),
+                    Language = information.Culture.TwoLetterISOLanguageName,
                     EMailReceiverAddresses = information.EMailReceiverAddresses,
 
                     FileName =
@@ -443,14 +447,13 @@ namespace VelneLio.ClientLib
 
                     return transferResult;
                 }
-                catch (WebException ex)
+                catch (AggregateException ex) when (ex.InnerException is HttpRequestException || ex.InnerException is TaskCanceledException)
                 {
                     Trace.TraceWarning(
                         $"Caught WebException during transfer chunk with {bytesToTransfer.Length} bytes, packet number {currentPacketNumber} of {totalNumberOfPackets}.", ex);
 
-                    // The per-chunk counter starts again for every chunk. The total counter is a
-                    // field that is never reset in this class, so it covers every chunk of every
-                    // transfer made with this instance.
+                    // The per-chunk counter starts again for every chunk. The total counter starts
+                    // again for every transfer, so it covers every chunk of this transfer only.
                     retryChunkErrorCount++;
                     _totalRetryCount++;
                     // A chunk is tried at most 5 times, which is 4 retries, before the exception

@@ -25,8 +25,8 @@ namespace Upload
             client.WantLog += (sender, e) => Console.WriteLine(e.Text);
             client.TransferFileProgressChanged += (sender, e) => Console.WriteLine("Progress: {0} %", e.ProgressPercentage);
 
-            // The server is told the language as the first two letters of the culture's name; Mono
-            // under LANG=C gives the invariant culture, which has none.
+            // The server is told the culture's two-letter language code; Mono under LANG=C gives the
+            // invariant culture, whose code "iv" names no language.
             CultureInfo culture = CultureInfo.CurrentUICulture.Name.Length >= 2 ? CultureInfo.CurrentUICulture : new CultureInfo("en-US");
 
             IVelneLioClient uploader = client;

@@ -239,6 +239,7 @@ namespace VelneLio.Tests
         public void ClientSendsAgainFromThePacketTheServerWants(bool fast)
         {
             var received = new List<UploadTransferBytesInformation>();
+            bool dropped = false;
             var listener = new HttpListener();
             string baseUri = "http://127.0.0.1:" + UploadServerFixture.FreePort() + "/";
             listener.Prefixes.Add(baseUri);
@@ -248,7 +249,19 @@ namespace VelneLio.Tests
             {
                 for (bool last = false; !last;)
                 {
-                    var context = listener.GetContext();
+                    HttpListenerContext context;
+                    try
+                    {
+                        context = listener.GetContext();
+                    }
+                    catch (Exception x) when (x is HttpListenerException || x is InvalidOperationException)
+                    {
+                        // Stopped below while packet 0 was about to go: listens again before the
+                        // client tries once more.
+                        Thread.Sleep(1000);
+                        listener.Start();
+                        continue;
+                    }
                     object answer;
                     if (!context.Request.Url.AbsolutePath.EndsWith("/transferbytes"))
                     {
@@ -277,7 +290,17 @@ namespace VelneLio.Tests
 
             try
             {
-                var result = client(fast).TransferFile(information(path, baseUri));
+                var uploader = client(fast);
+                // The first post of packet 0 finds no server, as when the network fails.
+                uploader.WantLog += (sender, e) =>
+                {
+                    if (!dropped && e.Text.StartsWith("About to transfer chunk") && e.Text.Contains("packet number 0 of"))
+                    {
+                        dropped = true;
+                        listener.Stop();
+                    }
+                };
+                var result = uploader.TransferFile(information(path, baseUri));
 
                 Assert.Equal(baseUri + "done", result.DownloadUrl);
             }

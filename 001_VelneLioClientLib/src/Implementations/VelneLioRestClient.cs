@@ -10,6 +10,7 @@ using System.Net.Http.Formatting;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32.SafeHandles;
 using Newtonsoft.Json;
 using ZetaLongPaths;
@@ -34,7 +35,9 @@ namespace VelneLio.ClientLib.Implementations
         private const int MaxRetriesPerChunckCount = 4;
         private const int MaxTotalRetriesCount = 40;
         private static readonly TimeSpan RetryChunkErrorPauseTime = new TimeSpan(0, 0, 5);
-        private int _totalRetryCount;
+        // Counts the retries of the transfer running on this thread; doTransferFile starts it at 0.
+        [ThreadStatic]
+        private static int _totalRetryCount;
 
         public static string ApiVersion => "v1";
 
@@ -144,6 +147,8 @@ namespace VelneLio.ClientLib.Implementations
                     information.ServerRestBaseUri,
                     null);
 
+            _totalRetryCount = 0;
+
             using (HttpClient client = getClient(information))
             {
                 // GetEntryAssembly can be null when the code is hosted from unmanaged code, hence
@@ -196,7 +201,7 @@ namespace VelneLio.ClientLib.Implementations
                     AdditionalRemarks = information.AdditionalRemarks,
                     EMailBody = information.EMailBody,
                     EMailSubject = information.EMailSubject,
-                    Language = information.Culture.Name.Substring(0, 2), // Sprache des absendenden Benutzers.
+                    Language = information.Culture.TwoLetterISOLanguageName, // Sprache des absendenden Benutzers.
                     EMailReceiverAddresses = information.EMailReceiverAddresses,
                     FileName = string.IsNullOrEmpty(information.SuggestedFileName) ?
                         ZlpPathHelper.GetFileNameFromFilePath(information.ClientFilePath) : information.SuggestedFileName,
@@ -424,15 +429,16 @@ namespace VelneLio.ClientLib.Implementations
 
                     return result;
                 }
-                catch (WebException ex)
+                catch (AggregateException ex) when (ex.InnerException is HttpRequestException ||
+                                                    ex.InnerException is TaskCanceledException)
                 {
                     DoLog(ex, string.Format(
                         @"Caught WebException during transfer chunk with {0} bytes, packet number {1} of {2}.",
                         bytesToTransfer.Length, currentPacketNumber, totalNumberOfPackets));
 
                     chunkRetryCount++;
-                    // This counter is per instance and is never reset in this class, so retries
-                    // from earlier transfers on the same client count toward the total limit.
+                    // Per transfer: neither earlier nor concurrent transfers count toward the
+                    // total limit.
                     _totalRetryCount++;
 
                     // Allows MaxRetriesPerChunckCount retries after the first failure, so one

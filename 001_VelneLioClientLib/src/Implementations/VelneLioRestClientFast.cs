@@ -11,6 +11,7 @@ using System.Net.Http.Formatting;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using AsyncBridge.AsyncHelper;
 using Newtonsoft.Json;
 using ZetaLongPaths;
@@ -46,7 +47,7 @@ namespace VelneLio.ClientLib.Implementations
         /// </summary>
         private readonly HybridDictionary _userStateToLifetime = new HybridDictionary();
         /// <summary>
-        /// A single chunk may fail and be retried up to 4 times; the fifth WebException for that
+        /// A single chunk may fail and be retried up to 4 times; the fifth network failure for that
         /// chunk is rethrown.
         /// </summary>
         private const int MaxRetriesPerChunckCount = 4;
@@ -54,11 +55,13 @@ namespace VelneLio.ClientLib.Implementations
         private static readonly TimeSpan RetryChunkErrorPauseTime = new TimeSpan(0, 0, 5);
 
         /// <summary>
-        /// Shared across all chunks and uploads on this instance and never reset, so after 40
-        /// retries in total every further WebException is rethrown at once.
+        /// Shared across all chunks of one upload, and started at 0 by doTransferFile on the
+        /// upload's own thread, so after 40 retries in that upload every further network failure is
+        /// rethrown at once.
         /// </summary>
         private const int MaxTotalRetriesCount = 40;
-        private int _totalRetryCount;
+        [ThreadStatic]
+        private static int _totalRetryCount;
         #endregion
 
         #region Private delegates
@@ -286,6 +289,8 @@ namespace VelneLio.ClientLib.Implementations
                 throw new ArgumentOutOfRangeException("ServerRestBaseUri", information.ServerRestBaseUri, null);
             }
 
+            _totalRetryCount = 0;
+
             using (HttpClient client = getClient(information))
             {
                 #region Prepare configuration step
@@ -323,7 +328,7 @@ namespace VelneLio.ClientLib.Implementations
                     AdditionalRemarks = information.AdditionalRemarks,
                     EMailBody = information.EMailBody,
                     EMailSubject = information.EMailSubject,
-                    Language = information.Culture.Name.Substring(0, 2),
+                    Language = information.Culture.TwoLetterISOLanguageName,
                     EMailReceiverAddresses = information.EMailReceiverAddresses,
                     FileName = string.IsNullOrEmpty(information.SuggestedFileName) ? ZlpPathHelper.GetFileNameFromFilePath(information.ClientFilePath) : information.SuggestedFileName,
                     IsPasswordProtected = information.IsPasswordProtected,
@@ -525,7 +530,8 @@ namespace VelneLio.ClientLib.Implementations
 
 
         /// <summary>
-        /// Retries only on WebException, waiting 5 seconds each time. HTTP error statuses raise a
+        /// Retries only on a network failure or timeout (HttpRequestException or
+        /// TaskCanceledException), waiting 5 seconds each time. HTTP error statuses raise a
         /// plain Exception from checkHandleResponse, which is not retried and goes straight to the
         /// caller.
         /// </summary>
@@ -586,7 +592,7 @@ namespace VelneLio.ClientLib.Implementations
                     }
                     return informationResult;
                 }
-                catch (WebException x)
+                catch (Exception x) when (x is HttpRequestException || x is TaskCanceledException)
                 {
                     this.DoLog(x, string.Format("Caught WebException during transfer chunk with {0} bytes, packet number {1} of {2}.",
                         bytesToTransfer.Length,
@@ -603,7 +609,7 @@ namespace VelneLio.ClientLib.Implementations
                         throw;
                     }
 
-                    if (this._totalRetryCount > MaxTotalRetriesCount)
+                    if (_totalRetryCount > MaxTotalRetriesCount)
                     {
                         this.DoLog("More than the allowed number of total errors " + $"occurred ({MaxTotalRetriesCount}). Forwarding exception.");
                         throw;
