@@ -12,9 +12,10 @@ namespace VelneLio.ApplicationResources
   public static class AppResInformation
   {
     /// <summary>
-    /// Set while Log is writing, so a trace listener that logs again during the write is ignored
-    /// instead of recursing.
+    /// Set while Log is writing on this thread, so a trace listener that logs again during the
+    /// write is ignored instead of recursing, while other threads still log.
     /// </summary>
+    [ThreadStatic]
     static bool _insideLog;
 
     /// <summary>

@@ -74,7 +74,7 @@ namespace VelneLio.ApplicationResources
         // The file path to 'zul.config' could be either in 'LocalMachine' or in 'CurrentUser'. We pick 'LocalMachine' if both exist,
         // because in an enterprise environment that makes sense.
         potConfigFilePath = preparePath(getRegistryKey(Registry.LocalMachine,
-          @"Microsoft\Office\Outlook\Addins\VelneLioVstoOutlookAddIn", @"Manifest"), "zul.config");
+          @"Software\Microsoft\Office\Outlook\Addins\VelneLioVstoOutlookAddIn", @"Manifest"), "zul.config");
         // preparePath returns null unless the manifest file named in the registry exists.
         if (!string.IsNullOrEmpty(potConfigFilePath) && File.Exists(potConfigFilePath))
         {
@@ -85,7 +85,7 @@ namespace VelneLio.ApplicationResources
         AppResInformation.Log($"Config file '{potConfigFilePath}' from Registry 'HKEY_LOCAL_MACHINE' does NOT exist. Trying 'HKEY_CURRENT_USER'.");
 
         potConfigFilePath = preparePath(getRegistryKey(Registry.CurrentUser,
-          @"Microsoft\Office\Outlook\Addins\VelneLioVstoOutlookAddIn", @"Manifest"), "zul.config");
+          @"Software\Microsoft\Office\Outlook\Addins\VelneLioVstoOutlookAddIn", @"Manifest"), "zul.config");
         if (!string.IsNullOrEmpty(potConfigFilePath) && File.Exists(potConfigFilePath))
         {
           AppResInformation.Log($"Config file '{potConfigFilePath}' from Registry 'HKEY_CURRENT_USER' exists.");
@@ -199,6 +199,7 @@ namespace VelneLio.ApplicationResources
   internal static class AppResInformationImpl
   {
     static readonly object _typeLock = new();
+    [System.ThreadStatic]
     static bool _insideGetString;
 
     /// <summary>
@@ -241,14 +242,13 @@ namespace VelneLio.ApplicationResources
     public static string GetString(string value, string appSettingsKey)
     {
       var appSetting = OwnAppSettingsManager.GetValue(appSettingsKey);
-      // The host fallback runs only when the settings give no non-empty value. _insideGetString
-      // keeps a fallback that reads AppResInformation properties from calling itself again.
+      // The host fallback runs only when the settings give no non-empty value. _insideGetString,
+      // one per thread, keeps a fallback that reads AppResInformation properties from calling
+      // itself again, and lets other threads wait for the lock instead of skipping the fallback.
       if (string.IsNullOrEmpty(appSetting) && AppResInformation.NeedAlternativeString != null && !_insideGetString)
       {
         lock (_typeLock)
         {
-          // Checked again under the lock because another thread may have entered between the first
-          // check and the lock.
           if (!_insideGetString)
           {
             _insideGetString = true;
