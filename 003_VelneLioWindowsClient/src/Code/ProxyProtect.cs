@@ -79,6 +79,10 @@ namespace VelneLio.WindowsClient.Code {
 							(ex.Response != null && ((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.ProxyAuthenticationRequired)) {
 							Trace.TraceWarning("HTTP 407 returned. Showing proxy dialog now.");
 							if (d2 != null && d2.Invoke(client)) {
+								// The 407 answer is done with: free its connection before the retry.
+								if (ex.Response != null) {
+									ex.Response.Close();
+								}
 								continue;
 							}
 							Trace.TraceInformation("Proxy dialog canceled. Finish.");

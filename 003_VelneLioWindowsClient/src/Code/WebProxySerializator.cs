@@ -44,7 +44,9 @@ namespace VelneLio.WindowsClient.Code
             UserName = _userName
           };
           IWebProxy systemWebProxy = WebProxyHelper.SafeGetSystemWebProxy();
-          systemWebProxy.Credentials = networkCredential;
+          // Null when the system proxy cannot be had, as on the path without credentials.
+          if (systemWebProxy != null)
+            systemWebProxy.Credentials = networkCredential;
           return systemWebProxy;
         }
         return WebProxyHelper.SafeGetSystemWebProxy();
