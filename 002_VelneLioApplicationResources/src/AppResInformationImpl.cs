@@ -249,12 +249,9 @@ namespace VelneLio.ApplicationResources
       {
         lock (_typeLock)
         {
-          if (!_insideGetString)
-          {
-            _insideGetString = true;
-            appSetting = AppResInformation.NeedAlternativeString(appSettingsKey);
-            _insideGetString = false;
-          }
+          _insideGetString = true;
+          appSetting = AppResInformation.NeedAlternativeString(appSettingsKey);
+          _insideGetString = false;
         }
       }
 
