@@ -1,7 +1,7 @@
 // Stand-in for the upload server, which cannot be had here. It listens on 127.0.0.1 only and
-// serves what the REST clients of 001 call: initialize an upload, take its packets in order, write
-// the file when all are in, and return its bytes on the download URL. Bodies come as JSON or BSON;
-// answers are always JSON.
+// serves what the REST clients of VelneLio.ClientLib call: initialize an upload, take its packets in
+// order, write the file when all are in, and return its bytes on the download URL. Bodies come as
+// JSON or BSON; answers are always JSON.
 using System;
 using System.Collections.Generic;
 using System.IO;
