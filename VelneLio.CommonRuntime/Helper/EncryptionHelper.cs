@@ -196,14 +196,13 @@ namespace VelneLio.CommonRuntime.Helper
 
         private static bool IsInvalid(char value)
         {
-            int ch = (int)value;
-            if (ch >= 48 && ch <= 57)
+            if (value >= '0' && value <= '9')
                 return false;
-            if (ch >= 65 && ch <= 90)
+            if (value >= 'A' && value <= 'Z')
                 return false;
-            if (ch >= 97 && ch <= 122)
+            if (value >= 'a' && value <= 'z')
                 return false;
-            return ch != 43 && ch != 47;
+            return value != '+' && value != '/';
         }
     }
 }

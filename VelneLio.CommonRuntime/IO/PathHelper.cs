@@ -47,65 +47,65 @@ namespace VelneLio.CommonRuntime.IO
                 return null;
             }
 
-            var num = bytes.Length;
-            if (num == 0)
+            var length = bytes.Length;
+            if (length == 0)
             {
                 return new byte[0];
             }
 
-            if (offset < 0 || offset >= num)
+            if (offset < 0 || offset >= length)
             {
                 throw new ArgumentOutOfRangeException(nameof(offset));
             }
 
-            if (count < 0 || count > num - offset)
+            if (count < 0 || count > length - offset)
             {
                 throw new ArgumentOutOfRangeException(nameof(count));
             }
 
             // Characters listed here are written as-is even when the test below would escape them.
             // Path adds none.
-            string unsafeChars;
+            string unescapedChars;
             if (urlEncoding == UrlEncoding.XAlphas)
             {
-                unsafeChars = "+";
+                unescapedChars = "+";
             }
             else if (urlEncoding == UrlEncoding.XPAlphas)
             {
-                unsafeChars = "+/";
+                unescapedChars = "+/";
             }
             else if (urlEncoding == UrlEncoding.DosFile)
             {
-                unsafeChars = "+/:(){}[]$";
+                unescapedChars = "+/:(){}[]$";
             }
             else
             {
-                unsafeChars = string.Empty;
+                unescapedChars = string.Empty;
             }
 
             using (var memoryStream = new MemoryStream())
             {
-                var num2 = offset + count;
-                for (var i = offset; i < num2; i++)
+                var end = offset + count;
+                for (var i = offset; i < end; i++)
                 {
                     var ch = (char) bytes[i];
                     // Only letters, digits, '-', '.', '!' and '_' pass unescaped. A space and
                     // everything else get a %xx form.
-                    var flag2 = ch == ' ' || (ch < '0' && ch != '-' && ch != '.' && ch != '!') ||
-                                (ch < 'A' && ch > '9') || (ch > 'Z' && ch < 'a' && ch != '_') || ch > 'z';
-                    if (flag2 && (unsafeChars.IndexOf(ch) >= 0))
+                    var escape = ch == ' ' || (ch < '0' && ch != '-' && ch != '.' && ch != '!') ||
+                                 (ch < 'A' && ch > '9') || (ch > 'Z' && ch < 'a' && ch != '_') || ch > 'z';
+                    if (escape && (unescapedChars.IndexOf(ch) >= 0))
                     {
-                        flag2 = false;
+                        escape = false;
                     }
 
-                    if (flag2)
+                    if (escape)
                     {
                         memoryStream.WriteByte(0x25);
                         // %
-                        var num3 = (int) ch >> 4;
-                        memoryStream.WriteByte((byte) hexChars[num3]);
-                        num3 = (int) ch & 15;
-                        memoryStream.WriteByte((byte) hexChars[num3]);
+                        var hexDigit = ch >> 4;
+                        memoryStream.WriteByte((byte) hexChars[hexDigit]);
+                        hexDigit = ch & 15;
+                        memoryStream.WriteByte((byte) hexChars[hexDigit]);
                     }
                     else
                     {

@@ -78,7 +78,7 @@ namespace VelneLio.CommonRuntime.Logging
 			if (obj.Value is String)                             { sb.Append("\"" + Escape((String)obj.Value) + "\""); return; }
 			
 			// char
-			if (obj.Value is Char)                               { sb.Append("'" + Escape((String) new String((Char)obj.Value, 1)) + "'"); return; }
+			if (obj.Value is Char)                               { sb.Append("'" + Escape(new String((Char)obj.Value, 1)) + "'"); return; }
 			
 			// array
 			if (obj.Value is System.Array) {

@@ -32,11 +32,11 @@ namespace VelneLio.CommonRuntime.IO.Compression
 
         public void SaveToFile(string filePath)
         {
-            var dirInfo = Path.GetDirectoryName(filePath);
+            var folderPath = Path.GetDirectoryName(filePath);
 
-            if (dirInfo != null && !Directory.Exists(dirInfo))
+            if (folderPath != null && !Directory.Exists(folderPath))
             {
-                Directory.CreateDirectory(dirInfo);
+                Directory.CreateDirectory(folderPath);
             }
 
             // FileMode.CreateNew below throws if the file already exists, so an existing file is

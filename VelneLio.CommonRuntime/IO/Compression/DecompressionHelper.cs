@@ -18,7 +18,7 @@ namespace VelneLio.CommonRuntime.IO.Compression
                 ZipEntry item;
                 while ((item = inputStream.GetNextEntry()) != null)
                 {
-                    using (var ms2 = new MemoryStream())
+                    using (var entryStream = new MemoryStream())
                     {
                         var buffer = new byte[4096];
                         while (true)
@@ -26,14 +26,14 @@ namespace VelneLio.CommonRuntime.IO.Compression
                             int nRead = inputStream.Read(buffer, 0, buffer.Length);
                             if (nRead <= 0)
                                 break;
-                            ms2.Write(buffer, 0, nRead);
+                            entryStream.Write(buffer, 0, nRead);
                         }
 
-                        using (var br = new BinaryReader(ms2))
+                        using (var br = new BinaryReader(entryStream))
                         {
-                            var data = new byte[ms2.Length];
-                            ms2.Seek(0, SeekOrigin.Begin);
-                            br.Read(data, 0, (int)ms2.Length);
+                            var data = new byte[entryStream.Length];
+                            entryStream.Seek(0, SeekOrigin.Begin);
+                            br.Read(data, 0, (int)entryStream.Length);
 
                             var info = new DecompressedItemInfo(data, item.Name);
                             ret.Add(info);
