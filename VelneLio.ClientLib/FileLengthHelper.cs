@@ -13,8 +13,7 @@ namespace VelneLio.ClientLib
         {
             if (File.Exists(filepath))
             {
-                var fi = new System.IO.FileInfo(filepath);
-                return fi.Length;
+                return new System.IO.FileInfo(filepath).Length;
             }
             throw new FileNotFoundException();
         }

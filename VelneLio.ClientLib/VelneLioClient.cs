@@ -225,7 +225,7 @@ namespace VelneLio.ClientLib
             WindowsClientTransferConfiguration4 settings = new WindowsClientTransferConfiguration4
             {
                 UserUniqueID = information.UserUniqueID,
-                TotalFileSizeBytes = Convert.ToInt64(FileLengthHelper.GetFileSize(information.ClientFilePath)),
+                TotalFileSizeBytes = FileLengthHelper.GetFileSize(information.ClientFilePath),
                 ClientVersionDate = System.IO.File.GetLastWriteTime(clientExePath),
                 ClientVersionNumber = entryAssembly.GetName().Version.ToString(),
                 AdditionalRemarks = information.AdditionalRemarks,
@@ -238,7 +238,7 @@ namespace VelneLio.ClientLib
                 Password = information.Password,
                 DoesExpire = information.DoesExpire,
                 ExpirationDate = information.ExpirationDate,
-                TotalNumberOfPackets = (int)(Convert.ToInt64(FileLengthHelper.GetFileSize(information.ClientFilePath)) / information.ChunkSizeBytes),
+                TotalNumberOfPackets = (int)(FileLengthHelper.GetFileSize(information.ClientFilePath) / information.ChunkSizeBytes),
                 DoesExpireAfterDownloads = information.DoesExpireAfterDownloads,
                 DoesExpireAfterNumberOfDownloads = information.DoesExpireAfterNumberOfDownloads,
                 ReceiverLanguageCode = information.ReceiverLanguageCode,

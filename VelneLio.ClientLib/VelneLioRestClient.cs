@@ -193,7 +193,7 @@ namespace VelneLio.ClientLib
                 var transferConfiguration = new UploadTransferConfiguration
                 {
                     UserUniqueID = information.UserUniqueID,
-                    TotalFileSizeBytes = Convert.ToInt64(FileLengthHelper.GetFileSize(information.ClientFilePath)),
+                    TotalFileSizeBytes = FileLengthHelper.GetFileSize(information.ClientFilePath),
                     ClientVersionDate = File.GetLastWriteTime(codeLocation),
                     ClientVersionNumber = entryAssembly.GetName().Version.ToString(),
                     AdditionalRemarks = information.AdditionalRemarks,
@@ -206,7 +206,7 @@ namespace VelneLio.ClientLib
                     Password = information.Password,
                     DoesExpire = information.DoesExpire,
                     ExpirationDate = information.ExpirationDate,
-                    TotalNumberOfPackets = Convert.ToInt32(Convert.ToInt64(FileLengthHelper.GetFileSize(information.ClientFilePath)) / information.ChunkSizeBytes),
+                    TotalNumberOfPackets = Convert.ToInt32(FileLengthHelper.GetFileSize(information.ClientFilePath) / information.ChunkSizeBytes),
                     DoesExpireAfterDownloads = information.DoesExpireAfterDownloads,
                     DoesExpireAfterNumberOfDownloads = information.DoesExpireAfterNumberOfDownloads,
                     ReceiverLanguageCode = information.ReceiverLanguageCode,
@@ -352,7 +352,7 @@ namespace VelneLio.ClientLib
             }
         }
 
-        UploadTransferBytesInformationResult safeTransferBytes(HttpClient ws, string token, byte[] bytesToTransfer, string userUniqueID, int currentPacketNumber, int totalNumberOfPackets)
+        UploadTransferBytesInformationResult safeTransferBytes(HttpClient client, string token, byte[] bytesToTransfer, string userUniqueID, int currentPacketNumber, int totalNumberOfPackets)
         {
             // Retries only on a network failure or timeout, which .Result wraps in an
             // AggregateException; any other exception, including a non-success status raised by
@@ -369,9 +369,9 @@ namespace VelneLio.ClientLib
                         PacketNumber = currentPacketNumber
                     };
                     Trace.TraceWarning(string.Format("About to transfer chunk with {0} bytes, packet number {1} of {2}.", bytesToTransfer.Length, currentPacketNumber, totalNumberOfPackets));
-                    var response1 = ws.PostAsJsonAsync("api/upload/TransferBytes".ToLowerInvariant(), transferBytesInformation).Result;
-                    checkHandleResponse(response1);
-                    var bytesResult = JsonConvert.DeserializeObject<UploadTransferBytesInformationResult>(response1.Content.ReadAsStringAsync().Result);
+                    var response = client.PostAsJsonAsync("api/upload/TransferBytes".ToLowerInvariant(), transferBytesInformation).Result;
+                    checkHandleResponse(response);
+                    var bytesResult = JsonConvert.DeserializeObject<UploadTransferBytesInformationResult>(response.Content.ReadAsStringAsync().Result);
                     if (bytesResult.WantPacketNumber >= 0)
                     {
                         Trace.TraceWarning(string.Format("Transfered chunk with {0} bytes, packet number {1} of {2}, but wanted packet number {3}.", bytesToTransfer.Length, currentPacketNumber, totalNumberOfPackets, bytesResult.WantPacketNumber));

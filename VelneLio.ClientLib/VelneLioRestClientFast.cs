@@ -213,7 +213,7 @@ namespace VelneLio.ClientLib
                 var initializationInformation = new UploadTransferConfiguration
                 {
                     UserUniqueID = information.UserUniqueID,
-                    TotalFileSizeBytes = Convert.ToInt64(FileLengthHelper.GetFileSize(information.ClientFilePath)),
+                    TotalFileSizeBytes = FileLengthHelper.GetFileSize(information.ClientFilePath),
 
                     ClientVersionDate = File.GetLastWriteTime(sAssemblyName),
                     ClientVersionNumber = assembly.GetName().Version.ToString(),
@@ -236,7 +236,7 @@ namespace VelneLio.ClientLib
                     ExpirationDate = information.ExpirationDate,
 
                     TotalNumberOfPackets =
-                        Convert.ToInt32(Convert.ToInt64(FileLengthHelper.GetFileSize(information.ClientFilePath)) / information.ChunkSizeBytes),
+                        Convert.ToInt32(FileLengthHelper.GetFileSize(information.ClientFilePath) / information.ChunkSizeBytes),
 
                     DoesExpireAfterDownloads = information.DoesExpireAfterDownloads,
                     DoesExpireAfterNumberOfDownloads = information.DoesExpireAfterNumberOfDownloads,

@@ -177,14 +177,11 @@ namespace VelneLio.ClientLib.Implementations
                     Value = information.SendMailsToReceiversAsBcc.ToString(CultureInfo.InvariantCulture)
                 });
 
-                // Both names refer to the same list, so the custom values are added to
-                // lstUploadValues itself after the three fixed entries.
-                List<UploadValue> lstUploadValuesCombined = lstUploadValues;
                 if (information.CustomValues != null && information.CustomValues.Length > 0)
                 {
                     foreach (CustomValue cv in information.CustomValues)
                     {
-                        lstUploadValuesCombined.Add(new UploadValue
+                        lstUploadValues.Add(new UploadValue
                         {
                             Key = cv.Key,
                             Value = cv.Value
@@ -195,7 +192,7 @@ namespace VelneLio.ClientLib.Implementations
                 UploadTransferConfiguration config = new UploadTransferConfiguration
                 {
                     UserUniqueID = information.UserUniqueID,
-                    TotalFileSizeBytes = Convert.ToInt64(FileLengthHelper.GetFileSize(information.ClientFilePath)),
+                    TotalFileSizeBytes = FileLengthHelper.GetFileSize(information.ClientFilePath),
                     ClientVersionDate = File.GetLastWriteTime(fileLocation),
                     ClientVersionNumber = asmEntry.GetName().Version.ToString(),
                     AdditionalRemarks = information.AdditionalRemarks,
@@ -210,12 +207,12 @@ namespace VelneLio.ClientLib.Implementations
                     DoesExpire = information.DoesExpire,
                     ExpirationDate = information.ExpirationDate,
                     TotalNumberOfPackets =
-                        Convert.ToInt32(Convert.ToInt64(FileLengthHelper.GetFileSize(information.ClientFilePath)) / information.ChunkSizeBytes),
+                        Convert.ToInt32(FileLengthHelper.GetFileSize(information.ClientFilePath) / information.ChunkSizeBytes),
                     DoesExpireAfterDownloads = information.DoesExpireAfterDownloads,
                     DoesExpireAfterNumberOfDownloads = information.DoesExpireAfterNumberOfDownloads,
                     ReceiverLanguageCode = information.ReceiverLanguageCode,
                     NotifyUponDownload = information.NotifyUponDownload,
-                    UploadValues = lstUploadValuesCombined.ToArray(),
+                    UploadValues = lstUploadValues.ToArray(),
                     AlternativeEMailSenderFromName = information.AlternativeEMailSenderFromName,
                     AlternativeEMailSenderFromAddress = information.AlternativeEMailSenderFromAddress,
                     AlternativeEMailSenderReplyToName = information.AlternativeEMailSenderReplyToName,
@@ -282,15 +279,15 @@ namespace VelneLio.ClientLib.Implementations
                         // Report progress if the transfer is in asynchronous mode.
                         if (asyncOperation == null)
                         {
-                            TransferFileProgressChangedEventArgs e1 =
+                            TransferFileProgressChangedEventArgs args =
                                 new TransferFileProgressChangedEventArgs(progressPercentage, null);
-                            OnTransferFileProgressChanged(e1);
+                            OnTransferFileProgressChanged(args);
                         }
                         else
                         {
-                            TransferFileProgressChangedEventArgs chargs =
+                            TransferFileProgressChangedEventArgs args =
                                 new TransferFileProgressChangedEventArgs(progressPercentage, asyncOperation.UserSuppliedState);
-                            asyncOperation.Post(_onProgressChangedDelegate, chargs);
+                            asyncOperation.Post(_onProgressChangedDelegate, args);
                         }
 
                         byte[] bytesToTransfer;
@@ -323,7 +320,7 @@ namespace VelneLio.ClientLib.Implementations
 
                             // Packet N starts at byte N * ChunkSizeBytes, so the next Read returns
                             // exactly the packet the server asked for.
-                            fileStream.Seek((long)(safeTransferBytesResult.WantPacketNumber * information.ChunkSizeBytes),
+                            fileStream.Seek(safeTransferBytesResult.WantPacketNumber * information.ChunkSizeBytes,
                                 SeekOrigin.Begin);
                         }
                         
@@ -379,7 +376,7 @@ namespace VelneLio.ClientLib.Implementations
             }
         }
 
-        private UploadTransferBytesInformationResult safeTransferBytes(HttpClient ws,
+        private UploadTransferBytesInformationResult safeTransferBytes(HttpClient client,
             string token,
             byte[] bytesToTransfer, string userUniqueID,
             int currentPacketNumber, int totalNumberOfPackets)
@@ -401,7 +398,7 @@ namespace VelneLio.ClientLib.Implementations
                         @"About to transfer chunk with {0} bytes, packet number {1} of {2}.",
                         bytesToTransfer.Length, currentPacketNumber, totalNumberOfPackets));
 
-                    HttpResponseMessage response = ws.PostAsJsonAsync(
+                    HttpResponseMessage response = client.PostAsJsonAsync(
                         ("api/" + ApiVersion + @"/upload/TransferBytes").ToLowerInvariant(),
                         info).Result;
 

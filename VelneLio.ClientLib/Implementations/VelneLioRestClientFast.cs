@@ -307,22 +307,20 @@ namespace VelneLio.ClientLib.Implementations
                 values.Add(new UploadValue { Key = "__passwordMode", Value = ((int)information.PasswordMode).ToString(CultureInfo.InvariantCulture) });
                 values.Add(new UploadValue { Key = "__sendEMailsBcc", Value = information.SendMailsToReceiversAsBcc.ToString(CultureInfo.InvariantCulture) });
 
-                List<UploadValue> arguments = values;
                 CustomValue[] customValues = information.CustomValues;
                 if (customValues != null && customValues.Length > 0)
                 {
-                    customValues = information.CustomValues;
                     for (int i = 0; i < customValues.Length; i++)
                     {
                         CustomValue cv = customValues[i];
-                        arguments.Add(new UploadValue { Key = cv.Key, Value = cv.Value });
+                        values.Add(new UploadValue { Key = cv.Key, Value = cv.Value });
                     }
                 }
 
                 UploadTransferConfiguration configuration = new UploadTransferConfiguration
                 {
                     UserUniqueID = information.UserUniqueID,
-                    TotalFileSizeBytes = Convert.ToInt64(FileLengthHelper.GetFileSize(information.ClientFilePath)),
+                    TotalFileSizeBytes = FileLengthHelper.GetFileSize(information.ClientFilePath),
                     ClientVersionDate = File.GetLastWriteTime(assemblyPath),
                     ClientVersionNumber = uploaderAssembly.GetName().Version.ToString(),
                     AdditionalRemarks = information.AdditionalRemarks,
@@ -335,12 +333,12 @@ namespace VelneLio.ClientLib.Implementations
                     Password = information.Password,
                     DoesExpire = information.DoesExpire,
                     ExpirationDate = information.ExpirationDate,
-                    TotalNumberOfPackets = Convert.ToInt32(Convert.ToInt64(FileLengthHelper.GetFileSize(information.ClientFilePath)) / information.ChunkSizeBytes),
+                    TotalNumberOfPackets = Convert.ToInt32(FileLengthHelper.GetFileSize(information.ClientFilePath) / information.ChunkSizeBytes),
                     DoesExpireAfterDownloads = information.DoesExpireAfterDownloads,
                     DoesExpireAfterNumberOfDownloads = information.DoesExpireAfterNumberOfDownloads,
                     ReceiverLanguageCode = information.ReceiverLanguageCode,
                     NotifyUponDownload = information.NotifyUponDownload,
-                    UploadValues = arguments.ToArray(),
+                    UploadValues = values.ToArray(),
                     AlternativeEMailSenderFromName = information.AlternativeEMailSenderFromName,
                     AlternativeEMailSenderFromAddress = information.AlternativeEMailSenderFromAddress,
                     AlternativeEMailSenderReplyToName = information.AlternativeEMailSenderReplyToName,
@@ -356,8 +354,8 @@ namespace VelneLio.ClientLib.Implementations
 
                 this.DoLog(string.Format("About to transfer file '{0}' with size = {1}, total number of packets = {2}.",
                     ZlpPathHelper.GetFileNameFromFilePath(information.ClientFilePath),
-                    StringHelper.FormatFileSize((FileLengthHelper.GetFileSize(information.ClientFilePath))),
-                    Convert.ToInt32(configuration.TotalNumberOfPackets)));
+                    StringHelper.FormatFileSize(FileLengthHelper.GetFileSize(information.ClientFilePath)),
+                    configuration.TotalNumberOfPackets));
 
                 #endregion
 
@@ -535,7 +533,7 @@ namespace VelneLio.ClientLib.Implementations
         /// plain Exception from checkHandleResponse, which is not retried and goes straight to the
         /// caller.
         /// </summary>
-        private UploadTransferBytesInformationResult safeTransferBytes(HttpClient ws, string token, byte[] bytesToTransfer, string userUniqueID, int currentPacketNumber, int totalNumberOfPackets, MediaTypeFormatter formatter)
+        private UploadTransferBytesInformationResult safeTransferBytes(HttpClient client, string token, byte[] bytesToTransfer, string userUniqueID, int currentPacketNumber, int totalNumberOfPackets, MediaTypeFormatter formatter)
         {
             int retryCount = 0;
 
@@ -553,7 +551,7 @@ namespace VelneLio.ClientLib.Implementations
 
                     this.DoLog(string.Format("About to transfer chunk with {0} bytes, packet number {1} of {2}.",
                         bytesToTransfer.Length,
-                        ((int)currentPacketNumber),
+                        currentPacketNumber,
                         totalNumberOfPackets));
 
                     String url = ("api/" + ApiVersion + "/upload/TransferBytes").ToLowerInvariant();
@@ -562,7 +560,7 @@ namespace VelneLio.ClientLib.Implementations
                     string responseBody = null;
                     using (var wait = AsyncHelper.Wait)
                     {
-                        wait.Run(ws.PostAsync(url, information, formatter), r => response = r);
+                        wait.Run(client.PostAsync(url, information, formatter), r => response = r);
                     }
 
                     checkHandleResponse(response);
@@ -579,7 +577,7 @@ namespace VelneLio.ClientLib.Implementations
                     {
                         this.DoLog(string.Format("Transfered chunk with {0} bytes, packet number {1} of {2}, but wanted packet number {3}.",
                             bytesToTransfer.Length,
-                            ((int)currentPacketNumber),
+                            currentPacketNumber,
                             totalNumberOfPackets,
                             informationResult.WantPacketNumber));
                     }
@@ -587,7 +585,7 @@ namespace VelneLio.ClientLib.Implementations
                     {
                         this.DoLog(string.Format("Successfully transfered chunk with {0} bytes, packet number {1} of {2}.",
                             bytesToTransfer.Length,
-                            ((int)currentPacketNumber),
+                            currentPacketNumber,
                             totalNumberOfPackets));
                     }
                     return informationResult;
@@ -596,7 +594,7 @@ namespace VelneLio.ClientLib.Implementations
                 {
                     this.DoLog(x, string.Format("Caught WebException during transfer chunk with {0} bytes, packet number {1} of {2}.",
                         bytesToTransfer.Length,
-                        ((int)currentPacketNumber),
+                        currentPacketNumber,
                         totalNumberOfPackets));
 
                     // Both counters go up before the limits are checked, so the per-chunk limit
