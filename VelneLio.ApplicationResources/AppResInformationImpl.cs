@@ -180,14 +180,14 @@ namespace VelneLio.ApplicationResources
 
         // Reached when no custom file exists or it lacks a non-empty value for the key. The result
         // is cached even when null.
-        var myValue = ConfigurationManager.AppSettings[key];
+        var appSettingValue = ConfigurationManager.AppSettings[key];
         if (_cache != null)
         {
-          _cache[key] = myValue;
+          _cache[key] = appSettingValue;
         }
 
-        AppResInformation.Log($"Returning value '{myValue}' for key '{key}' from live (2).");
-        return myValue;
+        AppResInformation.Log($"Returning value '{appSettingValue}' for key '{key}' from live (2).");
+        return appSettingValue;
       }
     }
   }

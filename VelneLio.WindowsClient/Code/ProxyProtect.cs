@@ -13,10 +13,10 @@ namespace VelneLio.WindowsClient.Code {
 		public delegate void ProxyMethodToProtectDelegate();
 
 		public static void DoProxyProtect(HttpWebClientProtocol client, Form currentForm,
-			ProxyMethodToProtectDelegate d1) {
+			ProxyMethodToProtectDelegate methodToProtect) {
 			// Shows the proxy dialog on the form's UI thread; returns true only when the user
 			// confirms, after the new proxy is applied to the client.
-			DoProxyProtect(client, d1, delegate(HttpWebClientProtocol client1) {
+			DoProxyProtect(client, methodToProtect, delegate(HttpWebClientProtocol clientToConfigure) {
 				var res = false;
 				syncInvoke(currentForm,
 					delegate() {
@@ -26,7 +26,7 @@ namespace VelneLio.WindowsClient.Code {
 							// only used to pick the thread.
 							if (proxysettings.ShowDialog(Form.ActiveForm) == DialogResult.OK) {
 								WebServiceManager.Current.SetProxySettings(proxysettings.WebProxy);
-								client1.Proxy = WebServiceManager.Current.WebProxy;
+								clientToConfigure.Proxy = WebServiceManager.Current.WebProxy;
 								res = true;
 							} else {
 								res = false;
@@ -53,17 +53,17 @@ namespace VelneLio.WindowsClient.Code {
 		/// protects the code for proxy settings
 		/// </summary>
 		/// <param name="client"></param>
-		/// <param name="d1"></param>
-		/// <param name="d2"></param>
-		static void DoProxyProtect(HttpWebClientProtocol client, ProxyMethodToProtectDelegate d1,
-			ConfigureProxyDelegate d2) {
-			// A null d1 returns at once without calling anything.
-			if (d1 != null) {
+		/// <param name="methodToProtect"></param>
+		/// <param name="configureProxy"></param>
+		static void DoProxyProtect(HttpWebClientProtocol client, ProxyMethodToProtectDelegate methodToProtect,
+			ConfigureProxyDelegate configureProxy) {
+			// A null methodToProtect returns at once without calling anything.
+			if (methodToProtect != null) {
 				var loop = 0;
 				while (true) {
 					loop++;
 					try {
-						d1.Invoke();
+						methodToProtect.Invoke();
 						return;
 					} catch (WebException ex) {
 						Trace.TraceWarning(string.Format("{0}. time caught web exception {1} (Status {2}).", loop, ex.Message, ex.Status));
@@ -78,7 +78,7 @@ namespace VelneLio.WindowsClient.Code {
 						if (ex.Status == WebExceptionStatus.ServerProtocolViolation ||
 							(ex.Response != null && ((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.ProxyAuthenticationRequired)) {
 							Trace.TraceWarning("HTTP 407 returned. Showing proxy dialog now.");
-							if (d2 != null && d2.Invoke(client)) {
+							if (configureProxy != null && configureProxy.Invoke(client)) {
 								// The 407 answer is done with: free its connection before the retry.
 								if (ex.Response != null) {
 									ex.Response.Close();

@@ -221,8 +221,7 @@ namespace VelneLio.WindowsClient.Code.Language
       get
       {
         // E.g. "German (Germany) (de)".
-        var name = CultureInfo.EnglishName + " (" + LanguageCode2Or4 + ")";
-        return name;
+        return CultureInfo.EnglishName + " (" + LanguageCode2Or4 + ")";
       }
     }
   }

@@ -12,7 +12,7 @@ namespace VelneLio.WindowsClient.Code.UI
     [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Auto)]
     private static extern uint RegisterWindowMessage(string lpString);
 
-    private static uint _uTBBCMsg;
+    private static uint _taskbarButtonCreatedMessage;
 
     public static uint WM_TaskbarButtonCreated
     {
@@ -20,13 +20,13 @@ namespace VelneLio.WindowsClient.Code.UI
       {
         // Zero means not yet registered; a failed registration also returns zero, so it is retried
         // on the next read.
-        if (_uTBBCMsg == 0)
+        if (_taskbarButtonCreatedMessage == 0)
         {
           // Every process registering this same string gets the same message number.
-          _uTBBCMsg = RegisterWindowMessage("TaskbarButtonCreated");
+          _taskbarButtonCreatedMessage = RegisterWindowMessage("TaskbarButtonCreated");
         }
         
-        return _uTBBCMsg;
+        return _taskbarButtonCreatedMessage;
       }
     }
   }

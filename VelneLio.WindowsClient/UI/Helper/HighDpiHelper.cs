@@ -18,8 +18,7 @@ namespace VelneLio.WindowsClient.UI.Helper
         public static void ApplyRuntimeFont(Control control)
         {
             // Every call builds a new Font; the old one is not disposed here.
-            var font = getFont();
-            control.Font = font;
+            control.Font = getFont();
 
             control.AutoSize = true;
         }
