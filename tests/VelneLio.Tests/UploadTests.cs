@@ -80,7 +80,7 @@ namespace VelneLio.Tests
                 ClientFilePath = path,
                 ServerRestBaseUri = baseUri ?? _server.BaseUrl,
                 ChunkSizeBytes = ChunkSize,
-                // Mono under LANG=C gives the invariant culture, whose name has no language letters.
+                // A fixed culture, so the language sent does not depend on this machine's settings.
                 Culture = new CultureInfo("en-US"),
                 ApiKey = "key",
                 ApiSecret = "secret",
